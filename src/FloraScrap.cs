@@ -475,7 +475,7 @@ namespace Verdant
             Vector3 pos = Me.transform.position + Me.transform.forward * 2f + Vector3.up * 0.5f;
             GameObject obj = UnityEngine.Object.Instantiate(item.spawnPrefab, pos, Quaternion.identity, RoundManager.Instance.spawnedScrapContainer);
             GrabbableObject grab = obj.GetComponent<GrabbableObject>();
-            int value = UnityEngine.Random.Range(item.minValue, item.maxValue + 1);
+            int value = Mathf.RoundToInt(UnityEngine.Random.Range(item.minValue, item.maxValue + 1) * 0.4f);
             if (grab != null)
             {
                 grab.fallTime = 0f;
