@@ -26,6 +26,8 @@ namespace Verdant
         private static GameObject _glass;
         private static float _nextRoll;
 
+        private static PlayerControllerB LocalPlayer => StartOfRound.Instance != null ? StartOfRound.Instance.localPlayerController : null;
+
         /// <summary>The ground point under the centre of the dome's skylight panels.</summary>
         internal static Vector3 DomeWorldCenter { get; private set; }
 
@@ -86,7 +88,7 @@ namespace Verdant
         internal static void SpawnLocalSequence(Vector3 ground, Vector3 roof, float telegraphSec, float radius, int damage, int seed)
         {
             Sequence q = new Sequence { Ground = ground, Roof = roof, Radius = radius, Damage = damage, Seed = seed, LandsAt = Time.time + telegraphSec };
-            PlayerControllerB me = StartOfRound.Instance != null ? StartOfRound.Instance.localPlayerController : null;
+            PlayerControllerB me = LocalPlayer;
             if (Plugin.ShatterWarnings.Value && me != null && Vector3.Distance(me.transform.position, ground) <= radius)
             {
                 q.Ring = new GameObject("Verdant.ShatterRing");
@@ -113,13 +115,12 @@ namespace Verdant
                 shard.transform.SetParent(_glass.transform, false);
                 shard.transform.position = q.Ground + new Vector3(r * (float)System.Math.Cos(a), 0.05f, r * (float)System.Math.Sin(a));
             }
-            StartOfRound sor = StartOfRound.Instance;
-            PlayerControllerB me = sor != null ? sor.localPlayerController : null;
+            PlayerControllerB me = LocalPlayer;
             // cover: anything overhead short of the roof panel itself (the ray stops a metre below it)
             Vector3 head = me != null ? me.transform.position + Vector3.up : Vector3.zero;
             if (me != null && !me.isPlayerDead && Vector3.Distance(me.transform.position, q.Ground) <= q.Radius
                 && !Physics.Raycast(head, Vector3.up, out RaycastHit _, q.Roof.y - head.y - 1f,
-                    sor.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+                    StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             {
                 me.DamagePlayer(q.Damage);
             }
