@@ -116,13 +116,13 @@ namespace Verdant
                 shard.transform.position = q.Ground + new Vector3(r * (float)System.Math.Cos(a), 0.05f, r * (float)System.Math.Sin(a));
             }
             PlayerControllerB me = LocalPlayer;
-            // cover: anything overhead short of the roof panel itself (the ray stops a metre below it)
-            Vector3 head = me != null ? me.transform.position + Vector3.up : Vector3.zero;
-            if (me != null && !me.isPlayerDead && Vector3.Distance(me.transform.position, q.Ground) <= q.Radius
-                && !Physics.Raycast(head, Vector3.up, out RaycastHit _, q.Roof.y - head.y - 1f,
-                    StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+            if (me != null && !me.isPlayerDead && Vector3.Distance(me.transform.position, q.Ground) <= q.Radius)
             {
-                me.DamagePlayer(q.Damage);
+                // cover: anything overhead short of the roof panel itself (the ray stops a metre below it)
+                Vector3 head = me.transform.position + Vector3.up;
+                if (!Physics.Raycast(head, Vector3.up, out RaycastHit _, q.Roof.y - head.y - 1f,
+                        StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+                    me.DamagePlayer(q.Damage);
             }
             if (q.Ring != null) Object.Destroy(q.Ring);
         }
