@@ -8,6 +8,7 @@ using System;
 using System.Globalization;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
+using LethalLevelLoader;
 using ModMenu;
 using Unity.Netcode;
 using UnityEngine;
@@ -19,6 +20,7 @@ public static class Game
 
     public static StartOfRound Round;
     public static PlayerControllerB Player;
+    public static ExtendedDungeonFlow Conservatory;
 
     public static void Main(string[] args)
     {
@@ -53,6 +55,10 @@ public static class Game
         Round.currentLevel = Round.levels[0];
         Round.localPlayerController = Player;
         Round.middleOfShipNode = new GameObject("MiddleOfShip").transform;
+        // LethalLevelLoader's "Conservatory" flow, as it holds it once the moon's content has loaded.
+        Conservatory = new ExtendedDungeonFlow { DungeonName = "Conservatory" };
+        Conservatory.LevelMatchingProperties.planetNames.Add(new StringWithRarity("33 Verdant", 100));
+        Conservatory.LevelMatchingProperties.planetNames.Add(new StringWithRarity("Verdant", 100));
 
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         Engine.Frame(FrameSeconds);   // GameNetworkManager.Start

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using LethalLevelLoader;
 using ModMenu;
 using UnityEngine;
 using Xunit;
@@ -13,14 +12,12 @@ namespace Verdant.Tests
         public void SettingsRows_SetTheirSettingClampedAndWhatListensFollows()
         {
             Lobby.Boot();
-            var flow = new ExtendedDungeonFlow { DungeonName = "Conservatory" };
-            flow.LevelMatchingProperties.planetNames.Add(new StringWithRarity("33 Verdant", 1));
             Assert.Equal("Shard hit damage: 85", MenuApi.Press("Shard hit damage", "200"));
             Assert.Equal(85, Plugin.ShardDamage.Value);
             Assert.Equal("Crack warning ring & HUD alert: false", MenuApi.Press("Crack warning ring & HUD alert", "false"));
             Assert.False(Plugin.ShatterWarnings.Value);
             MenuApi.Press("Conservatory interior weight", "300");
-            Assert.Equal(300, flow.LevelMatchingProperties.planetNames[0].Rarity);
+            Assert.Equal(300, Game.Conservatory.LevelMatchingProperties.planetNames[0].Rarity);
 
             Lobby.Boot(modMenu: false);
             Assert.Empty(MenuApi.Rows);

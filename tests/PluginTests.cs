@@ -76,7 +76,7 @@ namespace Verdant.Tests
         public void ConservatoryWeight_SetsTheConservatoryFlowOnceThereAndAgainOnChange()
         {
             Lobby.Boot();
-            ExtendedDungeonFlow conservatory = Flow("Conservatory", "33 Verdant", "Verdant");
+            ExtendedDungeonFlow conservatory = Game.Conservatory;
             ExtendedDungeonFlow manor = Flow("Manor", "33 Verdant");
             Lobby.Wait(2.5f);
             Assert.All(conservatory.LevelMatchingProperties.planetNames, e => Assert.Equal(900, e.Rarity));
