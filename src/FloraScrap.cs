@@ -156,7 +156,7 @@ namespace Verdant
 
                 NetworkObject netObj = go.AddComponent<NetworkObject>();
                 // deterministic GlobalObjectIdHash per spec (must be non-zero and unique per prefab)
-                AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash").SetValue(netObj, StableHash("zenlebex.lethalcompany.verdant.Scrap." + spec.Key));
+                AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash").SetValue(netObj, StableHash(Plugin.Guid + ".Scrap." + spec.Key));
 
                 // sound for pickup/drop (clone vanilla template's audio settings)
                 AudioSource src = go.AddComponent<AudioSource>();
@@ -400,8 +400,8 @@ namespace Verdant
         {
             if (Sor == null || Sor.levels == null) return null;
             return Sor.levels.FirstOrDefault(l => l != null &&
-                ((l.PlanetName != null && l.PlanetName.IndexOf("Verdant", StringComparison.OrdinalIgnoreCase) >= 0) ||
-                 (l.sceneName != null && l.sceneName.StartsWith("Verdant", StringComparison.OrdinalIgnoreCase))));
+                ((l.PlanetName != null && l.PlanetName.IndexOf(Plugin.PlanetMatch, StringComparison.OrdinalIgnoreCase) >= 0) ||
+                 (l.sceneName != null && l.sceneName.StartsWith(Plugin.ScenePrefix, StringComparison.OrdinalIgnoreCase))));
         }
 
         private static string RouteBlocked()

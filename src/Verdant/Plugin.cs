@@ -12,7 +12,7 @@ namespace Verdant
     [BepInPlugin(Guid, "Verdant", "0.2.1")]
     [BepInDependency("evaisa.lethallib", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("imabatby.lethallevelloader", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("zenlebex.lethalcompany.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(MenuHooks.ModMenuGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "zenlebex.lethalcompany.verdant";
@@ -89,7 +89,7 @@ namespace Verdant
             FloraScrap.TryLoadAndRegister();
 
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
-            if (Chainloader.PluginInfos.ContainsKey("zenlebex.lethalcompany.modmenu"))
+            if (Chainloader.PluginInfos.ContainsKey(MenuHooks.ModMenuGuid))
             {
                 MenuHooks.Register();
             }
