@@ -326,9 +326,8 @@ namespace Verdant
                 "teleports you outside the upper-terrace fire exit");
             MenuApi.Button(Tab, "Teleport: Ship", TeleportToShip, true, true, RequireLanded,
                 "teleports you back inside the landed ship");
-            foreach (FloraScrap.ScrapSpec sp in FloraScrap.Specs)
+            foreach (FloraScrap.ScrapSpec spec in FloraScrap.Specs)
             {
-                FloraScrap.ScrapSpec spec = sp;
                 MenuApi.Button(Tab, "Spawn " + spec.DisplayName, () => SpawnScrapAhead(spec.BuiltItem), true, true,
                     () =>
                     {

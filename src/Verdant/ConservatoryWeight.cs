@@ -62,7 +62,7 @@ namespace Verdant
                         continue;
                     }
                     int w = Mathf.Clamp(Plugin.ConservatoryWeight.Value, 0, 99999);
-                    foreach (object entry in planets)              // IntWithRarity { planet; Rarity }
+                    foreach (object entry in planets)              // StringWithRarity { Name; Rarity }
                     {
                         if (entry == null)
                         {
