@@ -83,7 +83,7 @@ namespace Verdant
         /// <summary>
         /// Load the scrap bundle and pull each model + icon.
         /// </summary>
-        internal static void TryLoadAndRegister()
+        internal static void TryLoadBundle()
         {
             string path = Path.Combine(Plugin.Folder, "verdant_scrap");
             if (!File.Exists(path))

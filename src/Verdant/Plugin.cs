@@ -86,7 +86,7 @@ namespace Verdant
                 ? "Christmas on: the Conservatory gets dressed"
                 : "Christmas off: the Conservatory's decorations come down");
 
-            FloraScrap.TryLoadAndRegister();
+            FloraScrap.TryLoadBundle();
 
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
             if (Chainloader.PluginInfos.ContainsKey(MenuHooks.ModMenuGuid))
